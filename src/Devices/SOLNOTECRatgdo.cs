@@ -57,7 +57,7 @@ namespace SOLNOTEC.Devices
 
         public List<SOLNOTECBaseDevice> Devices
         {
-            get { return Boards.SelectMany( within => within ).ToList( ); }
+            get { return Boards.SelectMany( within => within.Devices ).ToList( ); }
         }
 
         #endregion
@@ -347,7 +347,7 @@ namespace SOLNOTEC.Devices
 
                 lock (boardList)
                 {
-                    if (boardList.Exists( board => board.host == host.Key ))
+                    if (boardList.Exists( board => board.Address == host.Key ))
                     {
                         continue;
                     }
@@ -358,16 +358,16 @@ namespace SOLNOTEC.Devices
 
                 var candidate = new RatgdoBoard( host.Key, host.Value, onConsole, onException );
 
-                candidate.onLinkBoard   = AddBoard;
-                candidate.onAddDevice   = EventAdd;
-                candidate.onUpdateDevice= EventUpdate;
+                candidate.onIdentify    = AddBoard;
+                candidate.onDeviceAdded = EventAdd;
+                candidate.onDeviceChanged= EventUpdate;
 
-                candidate.onUpdateBoard = EventBoardUpdate;
+                candidate.onOffline     = EventBoardUpdate;
 
                 #endregion
                 #region  IDENTIFY / RESPONDED?
 
-                var answered = candidate.Identify( );
+                var answered = candidate.bringUp( );
 
                 if (candidate.isIdentified)
                 {
@@ -410,14 +410,14 @@ namespace SOLNOTEC.Devices
 
                 lock (boardList)
                 {
-                    primary = boardList.FirstOrDefault( board => board.name == identity );
+                    primary = boardList.FirstOrDefault( board => board.Key == identity );
                 }
 
-                // A duplicate answer tells the primary board it was seen at this address. Sync is
+                // A duplicate answer tells the primary board it was seen at this address. The re-point is
                 // only sent when the primary is not streaming.
                 if (primary != null && primary.isStreaming == false)
                 {
-                    primary.Sync( host.Key );
+                    primary.repoint( host.Key );
                 }
                 #endregion
                 #endregion
@@ -438,7 +438,7 @@ namespace SOLNOTEC.Devices
 
                 // Boards are unique by name, so the same board found at a second address is
                 // rejected. Nothing is added once disposal has started.
-                if (isDisposing || boardList.Exists( within => within.name == board.name ))
+                if (isDisposing || boardList.Exists( within => within.Key == board.Key ))
                 {
                     return false;
                 }
