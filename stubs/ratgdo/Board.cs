@@ -139,53 +139,44 @@ public class Board : IDisposable
         return sb.ToString();
     }
 
+    // One request per connection: answers carry "Connection: close", so no client keeps talking to a disposed board.
     void Serve(TcpClient c)
     {
         var net = c.GetStream();
         var input = new BufferedStream(net);
         try
         {
-            while (ReadLine(input) is string line)
+            var request = (ReadLine(input) ?? "").Split(' ');
+            int length = 0;
+            for (string? h; !string.IsNullOrEmpty(h = ReadLine(input)); )
+                if (h.Split(':', 2) is [var k, var v] && k.Trim().Equals("content-length", StringComparison.OrdinalIgnoreCase))
+                    int.TryParse(v.Trim(), out length);
+            for (int i = 0; i < length && input.ReadByte() >= 0; i++) { }
+            var path = request.Length > 1 ? request[1].Split('?')[0] : "";
+            var seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+            if (request[0] == "GET" && seg is ["events"])
             {
-                if (line == "") continue;
-                var request = line.Split(' ');
-                int length = 0;
-                bool close = false;
-                for (string? h; !string.IsNullOrEmpty(h = ReadLine(input)); )
+                lock (gate)
                 {
-                    var kv = h.Split(':', 2);
-                    var key = kv[0].Trim().ToLowerInvariant();
-                    if (key == "content-length") int.TryParse(kv[1].Trim(), out length);
-                    if (key == "connection" && kv[1].Trim().Equals("close", StringComparison.OrdinalIgnoreCase)) close = true;
+                    if (disposed) return;
+                    net.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\n"));
+                    foreach (var (k, d) in new[] { ("ping", Ping()), ("state", Door()), ("state", Light()), ("state", Lock()), ("state", Sensor("motion")),
+                                                  ("state", Sensor("obstruction")), ("state", Sensor("button")), ("state", Firmware) })
+                        net.Write(Event(k, d));
+                    net.Flush();
+                    streams.Add(c);
+                    Log?.Invoke($"GET {path}: stream opened ({streams.Count} open)");
                 }
-                for (int i = 0; i < length && input.ReadByte() >= 0; i++) { }
-                var path = request.Length > 1 ? request[1].Split('?')[0] : "";
-                var seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
-                if (request[0] == "GET" && seg is ["events"])
-                {
-                    lock (gate)
-                    {
-                        if (disposed) break;
-                        net.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\n"));
-                        foreach (var (k, d) in new[] { ("ping", Ping()), ("state", Door()), ("state", Light()), ("state", Lock()), ("state", Sensor("motion")),
-                                                      ("state", Sensor("obstruction")), ("state", Sensor("button")), ("state", Firmware) })
-                            net.Write(Event(k, d));
-                        net.Flush();
-                        streams.Add(c);
-                        Log?.Invoke($"GET {path}: stream opened ({streams.Count} open)");
-                    }
-                    while (net.ReadByte() >= 0) { } // until the client or drop closes it
-                    lock (gate) if (streams.Remove(c)) Log?.Invoke($"stream closed by client ({streams.Count} open)");
-                    break;
-                }
-                bool ok = request[0] == "POST" && seg.Length == 3 && Post(seg[0], seg[1], seg[2]);
-                Log?.Invoke($"{request[0]} {path}: {(ok ? 200 : 404)}");
-                net.Write(Encoding.ASCII.GetBytes(ok ? "HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n" : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"));
-                if (close) break;
+                while (net.ReadByte() >= 0) { } // until the client, drop or Dispose closes it
+                lock (gate) if (streams.Remove(c)) Log?.Invoke($"stream closed by client ({streams.Count} open)");
+                return;
             }
+            bool ok = request[0] == "POST" && seg.Length == 3 && Post(seg[0], seg[1], seg[2]);
+            Log?.Invoke($"{request[0]} {path}: {(ok ? 200 : 404)}");
+            net.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {(ok ? "200 OK" : "404 Not Found")}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
         }
         catch (Exception) { lock (gate) streams.Remove(c); }
-        c.Close();
+        finally { c.Close(); }
     }
 
     bool Post(string domain, string entity, string action)
