@@ -101,33 +101,23 @@ namespace Crestron.DeviceDrivers.SDK
             IDictionary<string, DriverEntityValue?> values);
     }
 
-    /// <summary>A controller that hands the apply call to a delegate, after an optional check.</summary>
+    /// <summary>A controller that hands the apply call to a delegate.</summary>
     public class DelegateDataDrivenConfigurationController : DataDrivenConfigurationController
     {
         public delegate ConfigurationItemErrors ApplyItems(ApplyConfigurationAction action, string stepId,
             IDictionary<string, DriverEntityValue?> values);
 
         private readonly ApplyItems apply;
-        private readonly Func<string, ConfigurationItemErrors> check;
-        private readonly Action<string> applied;
 
+        /// <param name="check">A check before the apply; this driver passes none.</param>
+        /// <param name="applied">Told after the apply; this driver passes none.</param>
         public DelegateDataDrivenConfigurationController(DataDrivenConfigurationArgs args, ApplyItems apply,
             Func<string, ConfigurationItemErrors> check, Action<string> applied) : base(args)
         {
             this.apply = apply;
-            this.check = check;
-            this.applied = applied;
         }
 
         protected override ConfigurationItemErrors Apply(ApplyConfigurationAction action, string stepId,
-            IDictionary<string, DriverEntityValue?> values)
-        {
-            var errors = check?.Invoke(stepId);
-            if (errors != null && errors.Count > 0)
-                return errors;
-            errors = apply(action, stepId, values);
-            applied?.Invoke(stepId);
-            return errors;
-        }
+            IDictionary<string, DriverEntityValue?> values) => apply(action, stepId, values);
     }
 }

@@ -35,12 +35,8 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCSDKPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources,
             SOLNOTECBaseDevice device, string name, string tag) : base(args, resources, tag)
         {
-            Device = device;
             Name = name;
         }
-
-        /// <summary>The driver's own device: its name and link.</summary>
-        public SOLNOTECBaseDevice Device { get; }
 
         public DriverControllerCreationArgs ogroupMember() => groupMember;
 
