@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using Makaretu.Dns;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -126,6 +127,30 @@ namespace SOLNOTEC.Tests
 
             Assert.True(driver.Link("", 3));
             Assert.Equal("127.0.0.3", driver.Boards.Single().Address);
+        }
+
+        [Fact]
+        public void ASearchKeepsRetryingOnlyTheHostsThatStillDoNotAnswer()
+        {
+            using var mdns = new MulticastService { UseIpv6 = false };
+            using var silent = new ServiceDiscovery(mdns);
+            foreach (var ip in new[] { "127.0.0.6", "127.0.0.7" })
+            {
+                var profile = new ServiceProfile("ratgdo-" + ip.Replace('.', '-'), "_esphomelib._tcp", 80, new[] { IPAddress.Parse(ip) });
+                profile.AddProperty("project_name", "ratgdo.esphome");
+                silent.Advertise(profile);
+            }
+            mdns.Start();
+            using var driver = new SOLNOTECRatgdo();
+            Assert.False(driver.Link("", 3));
+
+            using var barn = start("127.0.0.6:80", "Barn");
+            const BindingFlags inside = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(SOLNOTECRatgdo).GetMethod("Search", inside).Invoke(driver, null);
+
+            Assert.Equal("127.0.0.6", driver.Boards.Single().Address);
+            var retry = (List<string>)typeof(SOLNOTECRatgdo).GetField("retryHosts", inside).GetValue(driver);
+            Assert.Equal(new[] { "127.0.0.7" }, retry.Distinct());
         }
 
         [Fact]

@@ -214,7 +214,8 @@ namespace SOLNOTEC.Devices
 			// Each field is read into a local and cleared before the client is disposed, so other
 			// threads never pick up a disposed client from the field.
 			SOLNOTECHttp stream = streamHttp; streamHttp = null; stream?.Dispose();
-			SOLNOTECHttp control = controlHttp; controlHttp = null; control?.Dispose();
+			// Under postLock, so that a post in progress finishes before its client is disposed.
+			lock (postLock) { SOLNOTECHttp control = controlHttp; controlHttp = null; control?.Dispose(); }
 		}
 
 		/// <summary>Replace the console the board, its connections and every device it owns write to.</summary>

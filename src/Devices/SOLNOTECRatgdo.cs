@@ -574,7 +574,7 @@ namespace SOLNOTEC.Devices
 
                     lock (retryHosts)
                     {
-                        retryHosts.RemoveAll( ip => unanswered.Contains( ip ) );
+                        retryHosts.RemoveAll( ip => !unanswered.Contains( ip ) );
                     }
 
                     #endregion
