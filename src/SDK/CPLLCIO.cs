@@ -19,7 +19,7 @@ namespace SOLNOTEC.SDK
         private readonly Dictionary<string, string> errorKeys = new Dictionary<string, string>();
 
         /// <summary>The resources would hold the messages' texts; here the keys are shown as they are.</summary>
-        public CPLLCIO(DriverControllerCreationArgs groupMember, DriverImplementationResources applyDomain)
+        public CPLLCIO(DriverControllerCreationArgs creationArgs, DriverImplementationResources resources)
         {
         }
 

@@ -20,17 +20,17 @@ namespace SOLNOTEC.SDK.Extension
             public bool isTesting;
         }
 
-        protected readonly DriverControllerCreationArgs groupMember;
-        protected readonly DriverImplementationResources applyDomain;
+        protected readonly DriverControllerCreationArgs creationArgs;
+        protected readonly DriverImplementationResources resources;
 
         /// <summary>The setup definition, for the entity that has one (the platform).</summary>
         protected CPLLCIO io;
 
-        public CPLLCSDKExtensionBase(DriverControllerCreationArgs groupMember, DriverImplementationResources applyDomain, string id)
+        public CPLLCSDKExtensionBase(DriverControllerCreationArgs creationArgs, DriverImplementationResources resources, string id)
             : base(id)
         {
-            this.groupMember = groupMember;
-            this.applyDomain = applyDomain;
+            this.creationArgs = creationArgs;
+            this.resources = resources;
         }
 
         public Action<string> onConsole;

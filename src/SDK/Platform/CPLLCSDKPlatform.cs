@@ -38,13 +38,13 @@ namespace SOLNOTEC.SDK.Platform
             Name = name;
         }
 
-        public DriverControllerCreationArgs ogroupMember() => groupMember;
+        public DriverControllerCreationArgs getCreationArgs() => creationArgs;
 
-        public DriverImplementationResources oapplyDomain() => applyDomain;
+        public DriverImplementationResources getResources() => resources;
 
-        public CPLLCIO dndefinition() => io;
+        public CPLLCIO getDefinition() => io;
 
-        public void dndefinition(CPLLCIO value) => io = value;
+        public void setDefinition(CPLLCIO value) => io = value;
 
         /// <summary>The platform's testing flag: on while the host has debugging on.</summary>
         public bool isPartnerControlled() => Settings.isTesting;

@@ -89,28 +89,28 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         private CPLLCSDKPlatform sdkPlatform;
-        internal CPLLCSDKPlatform osdkPlatform() => sdkPlatform;
-        internal void osdkPlatform(CPLLCSDKPlatform value) => sdkPlatform = value;
+        internal CPLLCSDKPlatform getSdkPlatform() => sdkPlatform;
+        internal void setSdkPlatform(CPLLCSDKPlatform value) => sdkPlatform = value;
 
         private DeviceUxCategory uxCategory;
         public DeviceUxCategory UxCategory { get => uxCategory; set => uxCategory = value; }
         private bool applied = false;
         public bool hasApplied => applied;
-        internal void oapplied(bool value) => applied = value;
+        internal void setApplied(bool value) => applied = value;
 
         /// <summary>
         /// Failures during setup go to onException instead of throwing, so a half-set-up extension
         /// can still be created.
         /// </summary>
         protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id)
-            : base(owner.ogroupMember(), owner.oapplyDomain(), id)
+            : base(owner.getCreationArgs(), owner.getResources(), id)
         {
             try
             {
-                osdkPlatform(owner);
-                // Console output from the base class goes through oonConsole, so it reaches
-                // whoever subscribes to onExtensionConsole.
-                onConsole = oonConsole;
+                setSdkPlatform(owner);
+                // Console output from the base class goes through raiseExtensionConsole, so it
+                // reaches whoever subscribes to onExtensionConsole.
+                onConsole = raiseExtensionConsole;
                 Settings.isExtension = false;
                 isLicensed = true;
                 isEnabled = true;
@@ -136,7 +136,7 @@ namespace SOLNOTEC.SDK.Platform
         public override void Dispose()
         {
             onConsole?.Invoke("SOLNOTEC.SDK.Platform.Dispose( owner " + this.ControllerId);
-            if (Interlocked.Exchange(ref zdisposeCount, 1) != 0)
+            if (Interlocked.Exchange(ref disposeCount, 1) != 0)
             {
                 return;
             }
@@ -182,11 +182,11 @@ namespace SOLNOTEC.SDK.Platform
             stopPolling();
         }
 
-        public override object pollingScope => osdkPlatform();
+        public override object pollingScope => getSdkPlatform();
 
         protected internal Func<bool, IPlatformExtension> remake;
         protected Action disposeWrapper;
-        private int zdisposeCount;
+        private int disposeCount;
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(
             DataDrivenConfigurationController.ApplyConfigurationAction action,
@@ -216,7 +216,7 @@ namespace SOLNOTEC.SDK.Platform
             }
         }
 
-        private void oonConsole(string args)
+        private void raiseExtensionConsole(string args)
         {
             onconsole?.Invoke(args);
         }

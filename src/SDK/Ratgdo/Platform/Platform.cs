@@ -101,34 +101,34 @@ namespace SOLNOTEC.SDK.Ratgdo.Platform
         {
             onConsole?.Invoke("SOLNOTEC.SDK.Ratgdo.Platform.intializeDriverDefinitions()");
 
-            dndefinition(new CPLLCIO(ogroupMember(), oapplyDomain()));
+            setDefinition(new CPLLCIO(getCreationArgs(), getResources()));
 
             if (isPartnerControlled())
             {
                 // Console output from the definition is wired only when the partner controls the
                 // driver.
-                dndefinition().onConsole = toConsole;
+                getDefinition().onConsole = toConsole;
             }
 
-            dndefinition().onException = onException;
+            getDefinition().onException = onException;
 
-            dndefinition().addStep("Setup");
+            getDefinition().addStep("Setup");
 
-            dndefinition().addLM(ratgdoDevice.URL);
+            getDefinition().addLM(ratgdoDevice.URL);
 
-            dndefinition().addString("IPAddress", "IP Address", "127.0.0.1");
+            getDefinition().addString("IPAddress", "IP Address", "127.0.0.1");
 
             // Ties that error message to the IPAddress field so it shows beside that field.
-            dndefinition().errorsOn("msgVSAlertKeepAliveRemoteIP", "IPAddress");
+            getDefinition().errorsOn("msgVSAlertKeepAliveRemoteIP", "IPAddress");
 
             // Fills in the definition's items before the controller reads the arguments.
-            CPLLCIO.fillIn(dndefinition().Args.Definition.Items);
+            CPLLCIO.fillIn(getDefinition().Args.Definition.Items);
 
             // Setup the Controller
             ConfigurationController = new DelegateDataDrivenConfigurationController(
-                dndefinition().Args, ApplyConfigurationItems, null, null);
+                getDefinition().Args, ApplyConfigurationItems, null, null);
 
-            dndefinition().ConfigurationController = ConfigurationController;
+            getDefinition().ConfigurationController = ConfigurationController;
         }
 
         private void intializeControlledDriverSetup()
@@ -169,7 +169,7 @@ namespace SOLNOTEC.SDK.Ratgdo.Platform
                             && stepId == "Setup")
                     && configurationItemErrors().Count == 0)
                 {
-                    var ipAddress = (dndefinition().getString("IPAddress") ?? String.Empty).Trim();
+                    var ipAddress = (getDefinition().getString("IPAddress") ?? String.Empty).Trim();
                     // Relinks only when the trimmed address changes; applying the same value again
                     // does nothing.
                     if (ipAddress != IPAddress)
