@@ -121,7 +121,7 @@ namespace SOLNOTEC.Devices
 
 		#region Construction (initial creation only)
 
-		/// <summary>Internal: created by <see cref="RatgdoDiscovery"/> or the factory.</summary>
+		/// <summary>Internal: created by <see cref="SOLNOTECRatgdo"/>.</summary>
 		internal RatgdoBoard(string address, string name, Action<string> console, Action<string, Exception> exception)
 		{
 			setAddress(address);
@@ -136,49 +136,49 @@ namespace SOLNOTEC.Devices
 		#region Public interface
 
 		public string Address { get { return address; } }
-		private void setAddress(string b) { address = b; }
+		private void setAddress(string value) { address = value; }
 
 		/// <summary>The board's name: the configuration's <c>Name</c> or the one the board reports.</summary>
 		public string Name { get { return name; } }
-		private void setName(string b) { name = b; }
+		private void setName(string value) { name = value; }
 
 		/// <summary>The name's <see cref="RatgdoEntity.key"/>: the board's stable identity.</summary>
 		public string Key { get { return key; } }
-		private void setKey(string b) { key = b; }
+		private void setKey(string value) { key = value; }
 
 		/// <summary>The firmware version, as the product reports it.</summary>
 		public string Firmware { get { return firmware; } }
-		private void setFirmware(string b) { firmware = b; }
+		private void setFirmware(string value) { firmware = value; }
 
 		/// <summary>Named, and not a duplicate.</summary>
 		public bool isIdentified { get { return identified; } }
-		private void setIdentified(bool b) { identified = b; }
+		private void setIdentified(bool value) { identified = value; }
 
 		/// <summary>A board of a name another already holds.</summary>
 		public bool isDuplicate { get { return duplicate; } }
-		private void setDuplicate(bool b) { duplicate = b; }
+		private void setDuplicate(bool value) { duplicate = value; }
 
 		/// <summary>The board answered the last stream attempt.</summary>
 		public bool isAnswered { get { return answered; } }
-		private void setAnswered(bool b) { answered = b; }
+		private void setAnswered(bool value) { answered = value; }
 
 		/// <summary>Whether the board is reachable, driven by the stream.</summary>
 		public bool isOnline { get { return online; } }
-		private void setOnline(bool b) { online = b; }
+		private void setOnline(bool value) { online = value; }
 
 		/// <summary>Whether the events stream is open.</summary>
 		public bool isStreaming { get { return streamHttp?.isStreaming ?? false; } }
 		/// <summary>The garage door, or <c>null</c> until the ratgdo reports one.</summary>
 		public RatgdoDoor Door { get { return door; } }
-		private void setDoor(RatgdoDoor b) { door = b; }
+		private void setDoor(RatgdoDoor value) { door = value; }
 
 		/// <summary>The light, or <c>null</c> until the ratgdo reports one.</summary>
 		public RatgdoLight Light { get { return light; } }
-		private void setLight(RatgdoLight b) { light = b; }
+		private void setLight(RatgdoLight value) { light = value; }
 
 		/// <summary>The lock, or <c>null</c> until the ratgdo reports one.</summary>
 		public RatgdoLock Lock { get { return garageLock; } }
-		private void setLock(RatgdoLock b) { garageLock = b; }
+		private void setLock(RatgdoLock value) { garageLock = value; }
 
 		/// <summary>A copy of the sensors, safe to walk while the stream carries on.</summary>
 		public List<RatgdoSensor> Sensors { get { lock (deviceLock) return sensors.ToList(); } }
@@ -630,10 +630,10 @@ namespace SOLNOTEC.Devices
 		}
 
 		/// <summary>Post one action to an entity over the control client; whether it succeeded.</summary>
-		internal bool post(RatgdoEntity where, string why)
+		internal bool post(RatgdoEntity entity, string action)
 		{
-			onConsole?.Invoke(string.Format("ratgdo {0}: posting {1} <{2}>", Address, where, why));
-			if (where == null || disposed) return false;
+			onConsole?.Invoke(string.Format("ratgdo {0}: posting {1} <{2}>", Address, entity, action));
+			if (entity == null || disposed) return false;
 			try
 			{
 				lock (postLock)
@@ -642,10 +642,10 @@ namespace SOLNOTEC.Devices
 					// This is null once the board is disposed.
 					if (http == null) return false;
 
-					http.postString(where.path(why), string.Empty, null, RatgdoBoard.cManufacturer);
+					http.postString(entity.path(action), string.Empty, null, RatgdoBoard.cManufacturer);
 					// Failure is logged with the HTTP status, or the reason there was no answer.
 					if (http.Succeeded) return true;
-					onConsole?.Invoke(string.Format("ratgdo {0}: posting {1} <{2}> failed: {3}", Address, where, why, http.Answered ? string.Format("HTTP {0}", http.Status) : "no answer (" + http.NoAnswerReason + ")"));
+					onConsole?.Invoke(string.Format("ratgdo {0}: posting {1} <{2}> failed: {3}", Address, entity, action, http.Answered ? string.Format("HTTP {0}", http.Status) : "no answer (" + http.NoAnswerReason + ")"));
 				}
 			}
 			catch (Exception ex) { onException?.Invoke($"ratgdo {Address}: posting", ex); }

@@ -43,7 +43,7 @@ namespace SOLNOTEC.Devices
 		#region Public interface
 
 		public RatgdoEntity Entity { get { return entity; } }
-		internal void setEntity(RatgdoEntity b) { entity = b; }
+		internal void setEntity(RatgdoEntity value) { entity = value; }
 
 		public override string ToString() => $"Ratgdo Door [ {ID}, \"{Name}\" {state}, {position}, {entryError}, available: {(isAvailable ? "True" : "False")} ]";
 

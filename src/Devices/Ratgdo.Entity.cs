@@ -24,17 +24,17 @@ namespace SOLNOTEC.Devices
 		#region Public interface
 
 		public string Domain { get { return domain; } }
-		private void setDomain(string b) { domain = b; }
+		private void setDomain(string value) { domain = value; }
 
 		public string Name { get { return name; } }
-		private void setName(string b) { name = b; }
+		private void setName(string value) { name = value; }
 
 		public string Key { get { return entityKey; } }
-		private void setKey(string b) { entityKey = b; }
+		private void setKey(string value) { entityKey = value; }
 
 		/// <summary>Whether the id was in the hyphenated form rather than the slashed one.</summary>
 		public bool isLegacy { get { return legacy; } }
-		private void setLegacy(bool b) { legacy = b; }
+		private void setLegacy(bool value) { legacy = value; }
 		#endregion
 
 		#region Construction

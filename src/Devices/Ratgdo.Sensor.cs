@@ -31,7 +31,7 @@ namespace SOLNOTEC.Devices
 		#region Public interface
 
 		public RatgdoEntity Entity { get { return entity; } }
-		internal void setEntity(RatgdoEntity b) { entity = b; }
+		internal void setEntity(RatgdoEntity value) { entity = value; }
 
 		/// <summary>The words the reading is shown with: a button is pressed or released, a sensor detects or is clear.</summary>
 		public string TextOn => kind == "button" ? "Pressed" : "Detected";

@@ -315,9 +315,9 @@ namespace SOLNOTEC.Devices
         /// Case-insensitive substring test, with null treated as empty. For example, "Ratgdo-v25"
         /// matches "ratgdo".
         /// </summary>
-        private static bool Matches(string base_, string value)
+        private static bool Matches(string text, string value)
         {
-            return ( base_ ?? string.Empty ).IndexOf( value, StringComparison.OrdinalIgnoreCase ) >= 0;
+            return ( text ?? string.Empty ).IndexOf( value, StringComparison.OrdinalIgnoreCase ) >= 0;
         }
 
 
@@ -456,22 +456,22 @@ namespace SOLNOTEC.Devices
 
 
 
-        private void EventAdd(SOLNOTECBaseDevice board)
+        private void EventAdd(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke( $"{cMe}::{nameof( EventAdd )}(device) / device=[{board}]" );
+            onConsole?.Invoke( $"{cMe}::{nameof( EventAdd )}(device) / device=[{device}]" );
 
-            onAdd?.Invoke( board );
+            onAdd?.Invoke( device );
         }
 
 
 
-        private void EventUpdate(SOLNOTECBaseDevice board)
+        private void EventUpdate(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke( $"{cMe}::{nameof( EventUpdate )} / board=" + board?.ID );
+            onConsole?.Invoke( $"{cMe}::{nameof( EventUpdate )} / board=" + device?.ID );
 
             isOnline = Boards.Any( within => within.isOnline );
 
-            onUpdate?.Invoke( board );
+            onUpdate?.Invoke( device );
         }
 
         #endregion
